@@ -214,6 +214,14 @@ namespace LorroTix.CSE.Client.Cloud
 
 			foreach (Guid productUuid in productsToRemove)
 			{
+				// Its stored policies and substorage go too, or the next load would bring it back.
+				CloudProduct product = m_products[productUuid];
+				product.Policies.RemoveAll();
+				using (IStorage storage = StorageFactory.Create(StorageAccess.ReadWrite))
+				{
+					if (storage.GetSubStorageNames().Contains(product.StorageName))
+						storage.DeleteSubStorage(product.StorageName);
+				}
 				m_products.Remove(productUuid);
 			}
 		}

@@ -70,9 +70,9 @@ namespace LorroTix.CSE.Client.Cloud
                 // Every check below reads Terms, which is null while empty, so this guard must
                 // stay first.
                 if (IsEmpty) return false;
-                // Only an active, full license counts; any other status or type is invalid even
+                // Only an acquired, paid license counts; any other status or type is invalid even
                 // inside its dates.
-                if (Terms.Status != DTO.Licensing.LicenseStatus.Active || Terms.Type != DTO.Licensing.LicenseType.Full)
+                if (Terms.Status != DTO.Licensing.LicenseStatus.Acquired || Terms.Type != DTO.Licensing.LicenseType.Paid)
                 {
                     return false;
                 }
