@@ -6,6 +6,7 @@ using LorroTix.Core.Interop.Packets;
 using LorroTix.Core.IO;
 using LorroTix.CSE.Client;
 using LorroTix.CSE.Client.Cloud;
+using LorroTix.CSE.Client.NamedPipes;
 
 namespace LorroTix.CSE.ConsoleClient
 {
@@ -25,7 +26,7 @@ namespace LorroTix.CSE.ConsoleClient
                 // The send waits at most 5 seconds; a false return means the pipe could not be
                 // reached or answered in time, so the user is told to check that the service is
                 // running.
-                if (NamedPipeClient.TrySendPacketTo(@"dalriLix", TimeSpan.FromSeconds(5), OutgoingPacket.Create(PacketCodes.cmdForceSync, true), out result))
+                if (NamedPipeClient.TrySendPacketTo(@"dalriLix", TimeSpan.FromSeconds(5), OutgoingPacket.Create((int)LorroTixFacadeOpcode.FullSync, true), out result))
                 {
                     // The stopwatch is stopped as soon as the reply arrives, so the reported
                     // elapsed time covers only the pipe round trip, not decoding or printing.
@@ -90,7 +91,7 @@ namespace LorroTix.CSE.ConsoleClient
                 netw.Start();
 
                 IncomingPacket result;
-                if (NamedPipeClient.TrySendPacketTo(@"dalriLix", TimeSpan.FromSeconds(5), OutgoingPacket.Create(PacketCodes.cmdUpdateProducts, true), out result))
+                if (NamedPipeClient.TrySendPacketTo(@"dalriLix", TimeSpan.FromSeconds(5), OutgoingPacket.Create((int)LorroTixFacadeOpcode.UpdateProducts, true), out result))
                 {
                     netw.Stop();
 

@@ -30,6 +30,8 @@ namespace LorroTix.CSE.Service
         public DalriLix()
         {
             ServiceName = "DalriLix";
+            // Without it OnSessionChange is never called, and so no sync runs at user logon.
+            CanHandleSessionChangeEvent = true;
 
             m_eventLog = new EventLog { Source = "LorneRen Cloud Client" };
 

@@ -12,6 +12,8 @@ namespace LorroTix.CSE.Service
         /// </summary>
         private static void Main(string[] args)
         {
+            AppDomain.CurrentDomain.AssemblyResolve += AppDomain_ResolveAssembly;
+
             // Is this a service instance, instructed to run as a service?
             if (!args.Contains("/service"))
                 return;

@@ -132,15 +132,18 @@ namespace LorroTix.Core.Interop.NamedPipes
 		/// </returns>
 		private NamedPipeServerStream CreateNewStream()
 		{
+			// Elsewhere than on Windows, pipes refuse message mode and pipe security: byte mode
+			// serves as well, since the packets carry their own length.
+			bool isWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 			return new NamedPipeServerStream(
 				m_parameters.PipeName,
 				m_parameters.PipeDirection,
 				m_parameters.MaxNumberOfServerInstances,
-				m_parameters.TransmissionMode,
+				isWindows ? m_parameters.TransmissionMode : PipeTransmissionMode.Byte,
 				m_parameters.Options,
 				m_parameters.InBufferSize,
 				m_parameters.OutBufferSize,
-				m_parameters.PipeSecurity,
+				isWindows ? m_parameters.PipeSecurity : null,
 				m_parameters.Inheritability,
 				m_parameters.AdditionalAccessRights);
 		}
