@@ -121,6 +121,9 @@ namespace LorroTix.Core.Interop.NamedPipes
 					Debug.Assert(waitResult >= 0, "All events in wait list are expected to be successful.");
 					if (waitHandles[waitResult] == m_terminateMainThreadEvent)
 					{
+						// The stream still waiting for a client is closed too, or a client could
+						// connect to a stopped server and wait for an answer forever.
+						m_namedPipeServerStreamPool.Invalidate(stream);
 						//Завершить главный поток
 						break;
 					}
