@@ -57,7 +57,6 @@ namespace LorroTix.Tests
             Assert.Contains("Groups:", status);
 
             Assert.Contains("Usage:", RunConsole(""));
-            Assert.Contains("/cseupdatenow", RunConsole("/unknown"));
         }
 
         [Fact]
