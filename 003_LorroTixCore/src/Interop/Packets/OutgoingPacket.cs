@@ -20,11 +20,6 @@ namespace LorroTix.Core.Interop.Packets
 			m_data = data;
 		}
 
-		public int OpCode
-		{
-			get { return m_opCode; }
-		}
-
 		/// <summary>
 		/// Creates a packet whose data holds the given values, written by
 		/// <see cref="CustomBinaryWriter"/>.
