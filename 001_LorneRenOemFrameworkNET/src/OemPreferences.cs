@@ -37,6 +37,18 @@ namespace LorneRen.OemFrameworkNET
 
         private static readonly char[] s_pathSeparators = new char[] { '/', '\\' };
 
+        /// <summary>
+        /// Key of the keyed hash that signs a preferences file, so that a file edited and hashed
+        /// again with a plain hash is refused.
+        /// </summary>
+        private static readonly byte[] s_signatureKey = new byte[]
+        {
+            0x6F, 0x41, 0x60, 0xD0, 0x1F, 0x2B, 0xBB, 0xBE, 0x04, 0x2E, 0xDD, 0x1E, 0x08, 0xC6, 0x6B, 0x86,
+            0xF4, 0xCB, 0x3B, 0x6B, 0x66, 0x59, 0x1A, 0xCC, 0x1D, 0x1A, 0xA9, 0x75, 0x67, 0xBB, 0x63, 0xFA,
+            0x06, 0x3B, 0x43, 0x54, 0x1C, 0x48, 0x6E, 0xFD, 0xFF, 0xF3, 0xCC, 0xC8, 0xFE, 0x1E, 0x9D, 0xBF,
+            0x25, 0x14, 0x21, 0x90, 0x53, 0xA3, 0xFE, 0x52, 0x41, 0x0F, 0x8C, 0x4F, 0xCF, 0x23, 0x57, 0x22,
+        };
+
         public bool TryGetPreference(string preferencePath, out OemPreference preference)
         {
             preference = null;
@@ -46,7 +58,7 @@ namespace LorneRen.OemFrameworkNET
             }
 
             var path = preferencePath.Split(s_pathSeparators, StringSplitOptions.RemoveEmptyEntries);
-            if (path.Length == 0)
+            if (path.Length < 2)
             {
                 return false;
             }
@@ -162,7 +174,7 @@ namespace LorneRen.OemFrameworkNET
                 int totalRead = 0;
                 byte[] buffer = new byte[8192];
 
-                SHA512 sha = SHA512.Create();
+                HMACSHA512 sha = new HMACSHA512(s_signatureKey);
                 using (var shaStream = new CryptoStream(uncompressed,
                     sha, CryptoStreamMode.Write))
                 {
@@ -235,7 +247,7 @@ namespace LorneRen.OemFrameworkNET
                 {
                     compressed = new MemoryStream();
 
-                    SHA512 sha = SHA512.Create();
+                    HMACSHA512 sha = new HMACSHA512(s_signatureKey);
                     shaStream = new CryptoStream(compressed,
                         sha, CryptoStreamMode.Write);
 

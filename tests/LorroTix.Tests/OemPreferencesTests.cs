@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Security.Cryptography;
 using LorneRen.OemFrameworkNET;
 using Xunit;
 
@@ -38,6 +40,13 @@ namespace LorroTix.Tests
             byte[] data = SaveSample();
             data[12] ^= 0xFF;
 
+            Assert.Throws<InvalidSignatureException>(() => new OemPreferences().Load(new MemoryStream(data)));
+
+            // An edited file that carries a fresh plain hash of its compressed content
+            data = SaveSample();
+            int size = BitConverter.ToInt32(data, 4);
+            byte[] plainHash = SHA512.Create().ComputeHash(data, 8, size);
+            Buffer.BlockCopy(plainHash, 0, data, 12 + size, plainHash.Length);
             Assert.Throws<InvalidSignatureException>(() => new OemPreferences().Load(new MemoryStream(data)));
         }
 
