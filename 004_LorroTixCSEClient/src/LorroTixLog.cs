@@ -39,6 +39,14 @@ namespace LorroTix.CSE.Client
             }
         }
 
+        public void RemoveListener(TraceListener listener)
+        {
+            lock (m_listeners)
+            {
+                m_listeners.Remove(listener);
+            }
+        }
+
         public void WriteInformation(string format, params object[] args)
         {
             Write(TraceEventType.Information, format, args);

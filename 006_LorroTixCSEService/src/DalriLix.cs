@@ -38,10 +38,10 @@ namespace LorroTix.CSE.Service
             #region Create named pipe server instance
 
             var pipeSecurity = new PipeSecurity();
-            // Creator owner and LocalSystem get full control; authenticated users may read, write
-            // and create new pipe instances but cannot change permissions or take ownership.
+            // Creator owner and LocalSystem get full control; authenticated users may read and
+            // write but cannot create pipe instances, change permissions or take ownership.
             pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
             pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
 
             var parameters = new NamedPipeServerStreamParameters("dalriLix")
@@ -135,8 +135,10 @@ namespace LorroTix.CSE.Service
             finally
             {
                 // Re-arming in finally keeps the schedule alive after a failed check; the period
-                // of -1 makes the timer one-shot again.
-                m_productUpdateScheduleTimer.Change(ProductUpdateScheduleTimerInterval, TimeSpan.FromMilliseconds(-1));
+                // of -1 makes the timer one-shot again. A check that ends after the service
+                // stopped finds the timer disposed and leaves it so.
+                try { m_productUpdateScheduleTimer.Change(ProductUpdateScheduleTimerInterval, TimeSpan.FromMilliseconds(-1)); }
+                catch (ObjectDisposedException) { }
             }
         }
 
@@ -158,8 +160,10 @@ namespace LorroTix.CSE.Service
             finally
             {
                 // Re-arming in finally keeps the schedule alive after a failed sync; the interval
-                // is read again so configuration changes take effect on the next run.
-                m_syncScheduleTimer.Change(SyncScheduleTimerInterval, TimeSpan.FromMilliseconds(-1));
+                // is read again so configuration changes take effect on the next run. A sync that
+                // ends after the service stopped finds the timer disposed and leaves it so.
+                try { m_syncScheduleTimer.Change(SyncScheduleTimerInterval, TimeSpan.FromMilliseconds(-1)); }
+                catch (ObjectDisposedException) { }
             }
         }
 
@@ -354,11 +358,16 @@ namespace LorroTix.CSE.Service
                 if (m_cloudSyncWaitHandePair != null) m_cloudSyncWaitHandePair.Dispose();
                 if (m_namedPipeServer != null) m_namedPipeServer.Dispose();
                 if (m_syncScheduleTimer != null) m_syncScheduleTimer.Dispose();
+                if (m_productUpdateScheduleTimer != null) m_productUpdateScheduleTimer.Dispose();
                 // Disposes the process-wide facade singleton, so it is not usable after the
                 // service disposes.
                 LorroTixFacade.Instance.Dispose();
 
-                if (m_eventLogTraceListener != null) m_eventLogTraceListener.Dispose();
+                if (m_eventLogTraceListener != null)
+                {
+                    LorroTixLog.Instance.RemoveListener(m_eventLogTraceListener);
+                    m_eventLogTraceListener.Dispose();
+                }
 
                 m_isDisposed = true;
 

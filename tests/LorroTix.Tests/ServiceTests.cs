@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
@@ -93,6 +94,9 @@ namespace LorroTix.Tests
             {
                 service.End();
             }
+
+            // A scheduled sync that ends after the stop leaves the disposed timer alone.
+            typeof(DalriLix).GetMethod("OnSyncScheduleTimerFired", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null });
 
             IncomingPacket result;
             Assert.False(NamedPipeClient.TrySendPacketTo("dalriLix", TimeSpan.FromMilliseconds(500), OutgoingPacket.Create(1, true), out result));
