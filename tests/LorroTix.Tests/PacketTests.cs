@@ -1,4 +1,8 @@
 using System;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
+using LorroTix.Core.Interop.NamedPipes;
 using LorroTix.Core.Interop.Packets;
 using LorroTix.Core.IO;
 using Xunit;
@@ -35,6 +39,30 @@ namespace LorroTix.Tests
             {
                 Assert.True(reader.ReadBoolean());
                 Assert.Equal("report text", reader.ReadWideBString());
+            }
+        }
+
+        [Fact]
+        public void ReplyWrittenInTwoPartsReachesThePipeClient()
+        {
+            string pipeName = "lorroTixTest" + Guid.NewGuid().ToString("N");
+            byte[] reply = OutgoingPacket.Create(2, true, "report text").ToByteArray();
+            using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                Task serving = Task.Run(() =>
+                {
+                    server.WaitForConnection();
+                    server.Read(new byte[8192], 0, 8192);
+                    server.Write(reply, 0, 10);
+                    server.Flush();
+                    Thread.Sleep(200);
+                    server.Write(reply, 10, reply.Length - 10);
+                });
+
+                IncomingPacket result;
+                Assert.True(NamedPipeClient.TrySendPacketTo(pipeName, TimeSpan.FromSeconds(5), OutgoingPacket.Create(1, true), out result));
+                Assert.Equal(2, result.OpCode);
+                serving.Wait();
             }
         }
 

@@ -116,9 +116,11 @@ namespace LorroTix.Core.Xml
 			var r = asn1[0].Value;
 			var s = asn1[1].Value;
 
+			// Each integer is right-aligned in its 20 bytes: a sign byte in front is dropped, and
+			// an integer that DER keeps shorter gets its leading zero bytes back.
 			var ret = new byte[2 * 1 * 20];
-			Array.Copy(r, r.Length - 20, ret, 0 * 1 * 20, 20);
-			Array.Copy(s, s.Length - 20, ret, 1 * 1 * 20, 20);
+			Array.Copy(r, Math.Max(0, r.Length - 20), ret, 0 * 1 * 20 + Math.Max(0, 20 - r.Length), Math.Min(20, r.Length));
+			Array.Copy(s, Math.Max(0, s.Length - 20), ret, 1 * 1 * 20 + Math.Max(0, 20 - s.Length), Math.Min(20, s.Length));
 
 			return ret;
 		}

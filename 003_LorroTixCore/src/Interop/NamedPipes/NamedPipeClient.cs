@@ -92,9 +92,9 @@ namespace LorroTix.Core.Interop.NamedPipes
 			var incomingBytesOffset = 0;
 
 			// The builder reports through intoPacketOffset how many bytes it took, and the offset
-			// and remaining count move past them before the builder is called again. A read of
-			// zero bytes means the server closed the pipe, which raises the disconnect hook and
-			// returns null.
+			// and remaining count move past them before the builder is called again; once the
+			// buffer is used up, the pipe is read again. A read of zero bytes means the server
+			// closed the pipe, which raises the disconnect hook and returns null.
 			var numberOfBytesRead = m_clientStream.Read(incomingBytes, 0, incomingBytes.Length);
 			while (numberOfBytesRead != 0)
 			{
@@ -107,6 +107,11 @@ namespace LorroTix.Core.Interop.NamedPipes
 
 				numberOfBytesRead -= intoPacketOffset;
 				incomingBytesOffset += intoPacketOffset;
+				if (numberOfBytesRead == 0)
+				{
+					incomingBytesOffset = 0;
+					numberOfBytesRead = m_clientStream.Read(incomingBytes, 0, incomingBytes.Length);
+				}
 			}
 
 			Disconnected();

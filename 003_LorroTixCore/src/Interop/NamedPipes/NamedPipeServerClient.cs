@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Threading;
 using LorroTix.Core.Interop.Packets;
 
 namespace LorroTix.Core.Interop.NamedPipes
@@ -27,9 +28,9 @@ namespace LorroTix.Core.Interop.NamedPipes
 		private NamedPipeServerStream m_connection;
 
 		/// <summary>
-		/// A flag indicating whether the client disconnected from the server.
+		/// A flag indicating whether the client disconnected from the server: 1 once it did.
 		/// </summary>
-		private bool m_disconnected;
+		private int m_disconnected;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="NamedPipeServerClient"/> class.
@@ -69,11 +70,11 @@ namespace LorroTix.Core.Interop.NamedPipes
 		/// </summary>
 		public void Disconnect()
 		{
-			// Disconnect can be reached from the read callback and from callers; without this
-			// guard the same stream would be enqueued in the pool twice.
-			if (m_disconnected) return;
+			// Disconnect can be reached from the read callback and from callers at once; the
+			// exchange lets only the first through, or the same stream would be enqueued in the
+			// pool twice.
+			if (Interlocked.Exchange(ref m_disconnected, 1) == 1) return;
 
-			m_disconnected = true;
 			m_server.StreamPool.Return(m_connection);
 			m_connection = null;
 

@@ -68,16 +68,19 @@ namespace LorroTix.Core.Interop.NamedPipes
 		public void Dispose()
 		{
 			// Drained streams are disposed; the flag makes later Returns dispose rather than
-			// enqueue.
-			if (m_isDisposed) return;
-
-			NamedPipeServerStream stream;
-			while (m_streams.TryDequeue(out stream))
+			// enqueue, and the lock keeps a Return from enqueuing after the drain.
+			lock (m_streams)
 			{
-				stream.Dispose();
-			}
+				if (m_isDisposed) return;
 
-			m_isDisposed = true;
+				NamedPipeServerStream stream;
+				while (m_streams.TryDequeue(out stream))
+				{
+					stream.Dispose();
+				}
+
+				m_isDisposed = true;
+			}
 		}
 
 		/// <summary>
@@ -102,18 +105,21 @@ namespace LorroTix.Core.Interop.NamedPipes
 		/// </param>
 		internal void Return(NamedPipeServerStream stream)
 		{
-			if (m_isDisposed)
+			lock (m_streams)
 			{
-				// After the pool is disposed nothing would dispose a queued stream, so it is
-				// disposed here.
-				stream.Dispose();
+				if (m_isDisposed)
+				{
+					// After the pool is disposed nothing would dispose a queued stream, so it is
+					// disposed here.
+					stream.Dispose();
 
-				return;
+					return;
+				}
+
+				// Disconnecting frees the stream to wait for a new client before it is reused.
+				stream.Disconnect();
+				m_streams.Enqueue(stream);
 			}
-
-			// Disconnecting frees the stream to wait for a new client before it is reused.
-			stream.Disconnect();
-			m_streams.Enqueue(stream);
 		}
 
 		/// <summary>

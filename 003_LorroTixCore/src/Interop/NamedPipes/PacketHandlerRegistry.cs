@@ -83,7 +83,8 @@ namespace LorroTix.Core.Interop.NamedPipes
                 }
             }
 
-            return true;
+            // Classes and other reference types cannot be read from a packet.
+            return parameterType.IsValueType;
         }
 
         internal OutgoingPacket InvokeHandler(NamedPipeServerClient client, IncomingPacket packet)
