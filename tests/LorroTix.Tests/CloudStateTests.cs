@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using LorroTix.CSE.Client.Cloud;
+using LorroTix.CSE.Client.Storage;
 using LorroTix.DTO.Licensing;
 using LorroTix.DTO.Serialization;
 using LorroTix.DTO.Synchronization;
@@ -83,6 +84,39 @@ namespace LorroTix.Tests
                 Assert.Equal(new[] { "After", "Kept" }, policies.Select(policy => policy.Description));
                 Assert.Equal(new byte[] { 5, 6 }, File.ReadAllBytes(policies[0].PolicyFileName));
                 Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 0), policies[0].LastModifiedDateTime);
+            }
+        }
+
+        [Fact]
+        public void BlobNamedWithASubfolderIsStored()
+        {
+            using (var storage = new TestStorage())
+            using (IStorage blobs = storage.Factory.Create(StorageAccess.ReadWrite))
+            {
+                string path = blobs.SetBlob(Path.Combine("Policies", "policy.xml"), new byte[] { 1, 2 });
+                Assert.Equal(new byte[] { 1, 2 }, blobs.GetBlob("policy.xml", path));
+            }
+        }
+
+        [Fact]
+        public void DeferredUpdatesAreSavedEachUnderItsOwnId()
+        {
+            using (var storage = new TestStorage())
+            {
+                var updatesFactory = storage.Factory.CreateSubStorageFactory("Updates");
+                foreach (string name in new[] { "First", "Second" })
+                {
+                    new DeferredProductUpdate(updatesFactory, new UpdatedProductRecord
+                    {
+                        Id = Guid.NewGuid(), Name = name, Version = new Version(1, 2),
+                        DownloadUri = new Uri(Path.Combine(Path.GetTempPath(), name + ".msi")).AbsoluteUri
+                    }).Save();
+                }
+
+                var loaded = new DeferredProductUpdates(storage.Factory);
+                loaded.Load();
+
+                Assert.Equal(new[] { "First", "Second" }, loaded.Select(update => update.Name).OrderBy(name => name));
             }
         }
 

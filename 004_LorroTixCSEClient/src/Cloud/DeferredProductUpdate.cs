@@ -43,8 +43,9 @@ namespace LorroTix.CSE.Client.Cloud
 
 		internal DeferredProductUpdate(IStorageFactory storageFactory, UpdatedProductRecord productRecord)
 		{
-			SetParentStorageFactory(storageFactory);
+			// The storage is named after the Id, so the Id is set first.
 			Id = productRecord.Id;
+			SetParentStorageFactory(storageFactory);
 			Name = productRecord.Name;
 			Version = productRecord.Version;
 

@@ -283,13 +283,14 @@ namespace LorroTix.CSE.Client.Common
             catch (System.Net.Sockets.SocketException socketException)
             {
                 var socketErrorCode = socketException.SocketErrorCode;
-                // Only AccessDenied is translated here. Any other socket error leaves this catch
-                // without a throw and falls through to return the null result.
+                // AccessDenied is an endpoint error; any other socket error is a network error.
                 if (socketErrorCode == System.Net.Sockets.SocketError.AccessDenied)
                 {
                     var errorMessage = FormatExceptionMessage("Access denied", clientChannel, socketException.Message);
                     throw new CloudServiceEndpointException(m_message.MethodName, clientChannel, errorMessage, socketException);
                 }
+                var networkErrorMessage = FormatExceptionMessage("A network error", clientChannel, socketException.Message);
+                throw new CloudServiceNetworkException(m_message.MethodName, clientChannel, networkErrorMessage, socketException);
             }
             catch (Exception exception)
             {

@@ -16,8 +16,8 @@ namespace LorroTix.CSE.Client.Misc
 
             foreach (string subKeyName in src.GetSubKeyNames())
             using (RegistryKey subKey = src.OpenSubKey(subKeyName, false))
+            using (RegistryKey dstSubKey = dst.CreateSubKey(subKeyName))
             {
-                RegistryKey dstSubKey = dst.CreateSubKey(subKeyName);
                 CopyTo(subKey, dstSubKey);
             }
         }

@@ -19,13 +19,16 @@ namespace LorroTix.CSE.Client.Security
     {
         public void GrantAccess(SecurityIdentifier sid)
         {
-            // Grant rights for SID to registry.
-            using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey(
-                Configuration.CloudRootRegistryKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
+            // Grant rights for SID to registry. CreateSubKey makes the key when it is missing; it is
+            // opened again with the right to change its permissions, which CreateSubKey does not ask
+            // for.
+            Registry.LocalMachine.CreateSubKey(Configuration.CloudRootRegistryKeyName).Dispose();
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(
+                Configuration.CloudRootRegistryKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions))
             {
-                // CreateSubKey opens the key when it already exists. The rights granted cover
-                // reading, writing and creating values and subkeys, but not changing permissions
-                // or taking ownership.
+                // The rights granted cover reading, writing and creating values and subkeys, but
+                // not changing permissions or taking ownership.
                 if (registryKey != null)
                 {
                     var control = registryKey.GetAccessControl();
@@ -70,7 +73,8 @@ namespace LorroTix.CSE.Client.Security
         {
             // Revoke rights for SID from registry.
             using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(
-                Configuration.CloudRootRegistryKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                Configuration.CloudRootRegistryKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions))
             {
                 // OpenSubKey returns null for a missing key, which means there is nothing to
                 // revoke there.

@@ -172,9 +172,10 @@ namespace LorroTix.CSE.Client.Storage.Registry
                 // Write blob
                 try
                 {
-                    // Creates only the root folder, and does nothing if it already exists.
-                    // File.WriteAllBytes overwrites an existing blob of the same name.
-                    Directory.CreateDirectory(FileSystemRoot);
+                    // Creates the blob's folder, with any subfolder its name holds, and does
+                    // nothing if it already exists. File.WriteAllBytes overwrites an existing blob
+                    // of the same name.
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllBytes(path, blob);
                     // The returned full path is what GetBlob expects as its blobPath argument.
                     return path;
