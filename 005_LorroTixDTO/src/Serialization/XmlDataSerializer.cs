@@ -13,6 +13,8 @@ namespace LorroTix.DTO.Serialization
     public abstract class XmlDataSerializer<TXmlData>
     {
         private readonly CspGetter m_cspGetter;
+        // False for a certificate, whose key objects the certificate keeps and hands out again.
+        private readonly bool m_disposeCsp = true;
         
         protected XmlDataSerializer(CspGetter cspGetter)
         {
@@ -32,8 +34,10 @@ namespace LorroTix.DTO.Serialization
         }
         protected XmlDataSerializer(X509Certificate2 dsaCertificate)
         {
-            // With a certificate, the key comes from it on each call. PrivateKey is needed for
-            // Serialize; a certificate holding only a public key can only Deserialize.
+            // With a certificate, the key comes from it on each call and stays the certificate's,
+            // so the reader or writer does not dispose it. PrivateKey is needed for Serialize; a
+            // certificate holding only a public key can only Deserialize.
+            m_disposeCsp = false;
             m_cspGetter = privateKey =>
                                {
                                    var dsa = (privateKey ? dsaCertificate.PrivateKey : dsaCertificate.PublicKey.Key) as DSA;
@@ -50,14 +54,14 @@ namespace LorroTix.DTO.Serialization
 
         public string Serialize(TXmlData xmlData)
         {
-            // disposeCsp is true, so the writer disposes this key. The getter must hand back an
-            // object the writer may dispose.
+            // Unless the key is a certificate's, the writer disposes it, so the getter must hand
+            // back an object the writer may dispose.
             var csp = m_cspGetter(true);
             var xmlString = new System.Text.StringBuilder();
             var xmlSettings = new XmlWriterSettings {Indent = true, OmitXmlDeclaration = true};
             // The output has no XML declaration and is indented. Changing these settings alters
             // the bytes written, though not the XML content.
-            using (var writer = CreateWriter(XmlWriter.Create(xmlString, xmlSettings), csp, true))
+            using (var writer = CreateWriter(XmlWriter.Create(xmlString, xmlSettings), csp, m_disposeCsp))
             {
                 writer.Write(xmlData);
             }
@@ -70,7 +74,7 @@ namespace LorroTix.DTO.Serialization
         {
             var csp = m_cspGetter(true);
             var xmlSettings = new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true };
-            using (var writer = CreateWriter(XmlWriter.Create(stream, xmlSettings), csp, true))
+            using (var writer = CreateWriter(XmlWriter.Create(stream, xmlSettings), csp, m_disposeCsp))
             {
                 writer.Write(xmlData);
             }
@@ -80,7 +84,7 @@ namespace LorroTix.DTO.Serialization
         {
             var csp = m_cspGetter(false);
             // XmlResolver is null, so DTDs and external entities in the input are never fetched.
-            using (var reader = CreateReader(new XmlTextReader(new StringReader(xmlContent)) { XmlResolver = null }, csp, true))
+            using (var reader = CreateReader(new XmlTextReader(new StringReader(xmlContent)) { XmlResolver = null }, csp, m_disposeCsp))
             {
                 return reader.Read();
             }
@@ -90,7 +94,7 @@ namespace LorroTix.DTO.Serialization
         {
             var csp = m_cspGetter(false);
             // The stream is not closed by this method beyond what disposing the reader does.
-            using (var reader = CreateReader(new XmlTextReader(stream) { XmlResolver = null }, csp, true))
+            using (var reader = CreateReader(new XmlTextReader(stream) { XmlResolver = null }, csp, m_disposeCsp))
             {
                 return reader.Read();
             }
