@@ -93,8 +93,8 @@ namespace LorneRen.OemFrameworkNET
         public bool TryGetPreference<T>(string preferencePath, out OemPreference<T> result)
         {
             result = null;
-            OemPreference believeIfItsAnObjectMultipleTypesReturnPointer;
-            if (!TryGetPreference(preferencePath, out believeIfItsAnObjectMultipleTypesReturnPointer))
+            OemPreference preference;
+            if (!TryGetPreference(preferencePath, out preference))
             {
                 return false;
             }
@@ -197,18 +197,18 @@ namespace LorneRen.OemFrameworkNET
                     shaStream.FlushFinalBlock();
 
                     int hashLength = reader.ReadInt32();
-                    byte[] encryptedHash = reader.ReadBytes(hashLength);
+                    byte[] storedHash = reader.ReadBytes(hashLength);
 
                     byte[] computedHash = sha.Hash;
-                    if (computedHash.Length != encryptedHash.Length)
+                    if (computedHash.Length != storedHash.Length)
                     {
                         throw new InvalidSignatureException();
                     }
 
                     bool signatureMatch = true;
-                    for (int i = 0; i < encryptedHash.Length; ++i)
+                    for (int i = 0; i < storedHash.Length; ++i)
                     {
-                        if (computedHash[i] != encryptedHash[i])
+                        if (computedHash[i] != storedHash[i])
                         {
                             signatureMatch = false;
                             break;

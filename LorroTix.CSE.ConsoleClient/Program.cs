@@ -19,8 +19,8 @@ namespace LorroTix.CSE.ConsoleClient
                 Console.WriteLine(@"Syncing with the cloud...");
                 Console.WriteLine();
 
-                Stopwatch netw = new Stopwatch();
-                netw.Start();
+                Stopwatch stopwatch = new Stopwatch();
+                stopwatch.Start();
 
                 IncomingPacket result;
                 // The send waits at most 5 seconds; a false return means the pipe could not be
@@ -30,7 +30,7 @@ namespace LorroTix.CSE.ConsoleClient
                 {
                     // The stopwatch is stopped as soon as the reply arrives, so the reported
                     // elapsed time covers only the pipe round trip, not decoding or printing.
-                    netw.Stop();
+                    stopwatch.Stop();
 
                     // A successful send can still yield no packet; that case is reported
                     // separately from a failed send.
@@ -53,7 +53,7 @@ namespace LorroTix.CSE.ConsoleClient
                         if (isSynced)
                         {
                             Console.WriteLine(@"Your computer has been synced successfully.");
-                            Console.WriteLine(@"Elapsed time: {0}", netw.Elapsed);
+                            Console.WriteLine(@"Elapsed time: {0}", stopwatch.Elapsed);
                             Console.WriteLine();
                             // The status report is printed only after a successful sync, so it
                             // reflects the freshly synced state.
@@ -65,7 +65,7 @@ namespace LorroTix.CSE.ConsoleClient
                             Console.WriteLine("");
                             Console.Write("{0}", status);
                             Console.WriteLine("");
-                            Console.WriteLine(@"Elapsed time: {0}", netw.Elapsed);
+                            Console.WriteLine(@"Elapsed time: {0}", stopwatch.Elapsed);
                         }
                     }
                 }
@@ -87,13 +87,13 @@ namespace LorroTix.CSE.ConsoleClient
                 Console.WriteLine(@"Checking for available updates...");
                 Console.WriteLine();
 
-                Stopwatch netw = new Stopwatch();
-                netw.Start();
+                Stopwatch stopwatch = new Stopwatch();
+                stopwatch.Start();
 
                 IncomingPacket result;
                 if (NamedPipeClient.TrySendPacketTo(@"dalriLix", TimeSpan.FromSeconds(5), OutgoingPacket.Create((int)LorroTixFacadeOpcode.UpdateProducts, true), out result))
                 {
-                    netw.Stop();
+                    stopwatch.Stop();
 
                     if (result == null)
                     {
@@ -101,17 +101,17 @@ namespace LorroTix.CSE.ConsoleClient
                     }
                     else
                     {
-                        bool isSynced;
+                        bool isChecked;
                         string status;
                         // The update reply uses the same layout as the sync reply: a success flag,
                         // then a status string that is printed in both outcomes.
                         using (CustomBinaryReader reader = new CustomBinaryReader(result.DataStream))
                         {
-                            isSynced = reader.ReadBoolean();
+                            isChecked = reader.ReadBoolean();
                             status = reader.ReadWideBString();
                         }
 
-                        Console.WriteLine(isSynced
+                        Console.WriteLine(isChecked
                                               ? "LorneRen Cloud Client has successfully checked for updates."
                                               : "LorneRen Cloud Client could not check for updated products.");
                         Console.WriteLine(@"");

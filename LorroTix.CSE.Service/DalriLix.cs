@@ -57,7 +57,7 @@ namespace LorroTix.CSE.Service
             #region Register named event sync wait handle and schedule timer
 
             // Both interactive users and the service account may signal the cloud sync event pair.
-            m_cloudSyncWaitHandePair = new CallAndDoneWaitHandlePair("pp", "cloudSync", new[]
+            m_cloudSyncWaitHandlePair = new CallAndDoneWaitHandlePair("pp", "cloudSync", new[]
             {
                 // Interactive user
                 new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
@@ -69,7 +69,7 @@ namespace LorroTix.CSE.Service
             // On-demand syncs run on the sync worker thread, so they are serialized with whatever
             // else that thread runs; the pair is passed as state so the handler can report
             // completion.
-            synchronizationWorkerThread.RegisterWaitHandle(m_cloudSyncWaitHandePair.CallWaitHandle, OnCloudSyncFired, m_cloudSyncWaitHandePair);
+            synchronizationWorkerThread.RegisterWaitHandle(m_cloudSyncWaitHandlePair.CallWaitHandle, OnCloudSyncFired, m_cloudSyncWaitHandlePair);
 
             // Both timers are created without a due time and stay idle until OnStart arms them.
             m_syncScheduleTimer = new Timer(OnSyncScheduleTimerFired);
@@ -85,7 +85,7 @@ namespace LorroTix.CSE.Service
         private readonly Timer m_syncScheduleTimer;
         private readonly Timer m_productUpdateScheduleTimer;
         private readonly NamedPipeServer<LorroTixFacadeServer> m_namedPipeServer;
-        private readonly CallAndDoneWaitHandlePair m_cloudSyncWaitHandePair;
+        private readonly CallAndDoneWaitHandlePair m_cloudSyncWaitHandlePair;
         private readonly EventLog m_eventLog;
         private bool m_isDisposed;
         private EventLogTraceListener m_eventLogTraceListener;
@@ -355,7 +355,7 @@ namespace LorroTix.CSE.Service
                 // explicit disposing path releases managed members.
                 if (m_isDisposed || !disposing) return;
 
-                if (m_cloudSyncWaitHandePair != null) m_cloudSyncWaitHandePair.Dispose();
+                if (m_cloudSyncWaitHandlePair != null) m_cloudSyncWaitHandlePair.Dispose();
                 if (m_namedPipeServer != null) m_namedPipeServer.Dispose();
                 if (m_syncScheduleTimer != null) m_syncScheduleTimer.Dispose();
                 if (m_productUpdateScheduleTimer != null) m_productUpdateScheduleTimer.Dispose();

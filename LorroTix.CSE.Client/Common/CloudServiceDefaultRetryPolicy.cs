@@ -90,10 +90,10 @@ namespace LorroTix.CSE.Client.Common
 
             if (lastException is CloudServiceEndpointException)
             {
-                var ae = lastException.InnerException as EndpointNotFoundException;
-                if (ae != null)
+                var endpointNotFoundException = lastException.InnerException as EndpointNotFoundException;
+                if (endpointNotFoundException != null)
                 {
-                    var webException = ae.InnerException as WebException;
+                    var webException = endpointNotFoundException.InnerException as WebException;
                     if (webException != null && webException.Status == WebExceptionStatus.NameResolutionFailure)
                     {
                         // A name lookup failure after this factory's budget is spent ends retrying
@@ -188,10 +188,10 @@ namespace LorroTix.CSE.Client.Common
             // For example, the second consecutive retry on one factory waits 200 ms, while the
             // first try after a move waits 0 ms.
             retryInterval = TimeSpan.FromMilliseconds(100 * m_retryCountPerCurrentChannelFactory);
-            var cf = m_channelFactoryEnumerator.Current;
+            var channelFactory = m_channelFactoryEnumerator.Current;
             // A new channel is created from the chosen factory for each retry and handed back
             // through clientChannel.
-            clientChannel = cf.CreateChannel();
+            clientChannel = channelFactory.CreateChannel();
             return true;
         }
     }

@@ -222,11 +222,11 @@ namespace LorroTix.CSE.Client.Common
                 x509Store.Close();
 
                 // 2. Copy all certificates from regular "My" store to our "service" store:
-                using (RegistryKey regKey2 = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography\Services\DalriLix\SystemCertificates\My"))
+                using (RegistryKey myStoreKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography\Services\DalriLix\SystemCertificates\My"))
                 {
                     // Copies every certificate into the service store, so later lookups find them
                     // on the first search.
-                    regKey2.CopyTo(regKey);
+                    myStoreKey.CopyTo(regKey);
                 }
 
                 // 3. Try to find certificate once again:

@@ -15,7 +15,7 @@ namespace LorroTix.CSE.Client.Security
         RevocationCheckNone = 0x00000010,
         RevocationCheckEndCert = 0x00000020,
         RevocationCheckChain = 0x00000040,
-        RecovationCheckChainExcludeRoot = 0x00000080,
+        RevocationCheckChainExcludeRoot = 0x00000080,
         Safer = 0x00000100,
         HashOnly = 0x00000200,
         UseDefaultOSVerCheck = 0x00000400,

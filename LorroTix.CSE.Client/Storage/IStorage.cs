@@ -13,7 +13,7 @@ namespace LorroTix.CSE.Client.Storage
     {
         // Indicates if this instance is empty, i.e. does not contain any values. Sub storage are not considered to be
         // values.
-        bool IsEmtpy { get; }
+        bool IsEmpty { get; }
 
         // Sets a value inside storage.
         void SetInt32(string name, Int32 value);

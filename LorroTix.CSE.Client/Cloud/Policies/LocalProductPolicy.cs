@@ -128,7 +128,7 @@ namespace LorroTix.CSE.Client.Cloud.Policies
         protected override bool ImportImpl(IStorage storage)
         {
             // Empty storage means the policy is absent; the collection removes it.
-            if (storage.IsEmtpy)
+            if (storage.IsEmpty)
             {
                 return false;
             }

@@ -64,7 +64,7 @@ namespace LorroTix.CSE.Client.Storage.Registry
         /// <summary>
         /// Gets a value indicating whether this storage holds no values and no sub storages
         /// </summary>
-        public bool IsEmtpy
+        public bool IsEmpty
         {
             get
             {
