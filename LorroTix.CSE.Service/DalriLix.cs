@@ -134,10 +134,10 @@ namespace LorroTix.CSE.Service
             }
             finally
             {
-                // Re-arming in finally keeps the schedule alive after a failed check; the period
-                // of -1 makes the timer one-shot again. A check that ends after the service
+                // Re-arming in finally keeps the schedule alive after a failed check; the infinite
+                // period makes the timer one-shot again. A check that ends after the service
                 // stopped finds the timer disposed and leaves it so.
-                try { m_productUpdateScheduleTimer.Change(ProductUpdateScheduleTimerInterval, TimeSpan.FromMilliseconds(-1)); }
+                try { m_productUpdateScheduleTimer.Change(ProductUpdateScheduleTimerInterval, Timeout.InfiniteTimeSpan); }
                 catch (ObjectDisposedException) { }
             }
         }
@@ -162,7 +162,7 @@ namespace LorroTix.CSE.Service
                 // Re-arming in finally keeps the schedule alive after a failed sync; the interval
                 // is read again so configuration changes take effect on the next run. A sync that
                 // ends after the service stopped finds the timer disposed and leaves it so.
-                try { m_syncScheduleTimer.Change(SyncScheduleTimerInterval, TimeSpan.FromMilliseconds(-1)); }
+                try { m_syncScheduleTimer.Change(SyncScheduleTimerInterval, Timeout.InfiniteTimeSpan); }
                 catch (ObjectDisposedException) { }
             }
         }
@@ -251,8 +251,8 @@ namespace LorroTix.CSE.Service
                 synchronizationWorkerThread.Start();
                 // First sync runs 30 seconds after start and the first update check after 1
                 // second; later runs use the configured intervals.
-                m_syncScheduleTimer.Change(TimeSpan.FromSeconds(30), TimeSpan.FromMilliseconds(-1));
-                m_productUpdateScheduleTimer.Change(TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(-1));
+                m_syncScheduleTimer.Change(TimeSpan.FromSeconds(30), Timeout.InfiniteTimeSpan);
+                m_productUpdateScheduleTimer.Change(TimeSpan.FromSeconds(1), Timeout.InfiniteTimeSpan);
             }
             catch (Exception ex)
             {
@@ -273,8 +273,8 @@ namespace LorroTix.CSE.Service
         /// </summary>
         private void DoPause()
         {
-            m_syncScheduleTimer.Change(TimeSpan.FromMilliseconds(-1), TimeSpan.FromMilliseconds(-1));
-            m_productUpdateScheduleTimer.Change(TimeSpan.FromMilliseconds(-1), TimeSpan.FromMilliseconds(-1));
+            m_syncScheduleTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            m_productUpdateScheduleTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 
             var synchronizationWorkerThread = LorroTixFacade.Instance.SyncContext.WorkerThread;
             synchronizationWorkerThread.Stop();
@@ -295,7 +295,7 @@ namespace LorroTix.CSE.Service
                     LorroTixLog.Instance.WriteInformation("Successfully synced with the cloud (on user login).");
                     // Pushes the next scheduled sync a full interval out after a successful logon
                     // sync; after a failure the existing schedule is kept.
-                    m_syncScheduleTimer.Change(SyncScheduleTimerInterval, TimeSpan.FromMilliseconds(-1));
+                    m_syncScheduleTimer.Change(SyncScheduleTimerInterval, Timeout.InfiniteTimeSpan);
                 }
                 catch (Exception ex)
                 {
