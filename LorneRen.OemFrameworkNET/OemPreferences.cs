@@ -99,7 +99,7 @@ namespace LorneRen.OemFrameworkNET
                 return false;
             }
 
-            result = GetPreference(preferencePath) as OemPreference<T>;
+            result = preference as OemPreference<T>;
 
             return result != null;
         }

@@ -49,12 +49,12 @@ namespace LorroTix.CSE.Client.Cloud
 			Name = productRecord.Name;
 			Version = productRecord.Version;
 
-			var u = new Uri(productRecord.DownloadUri);
-			if (!u.IsFile)
+			var downloadUri = new Uri(productRecord.DownloadUri);
+			if (!downloadUri.IsFile)
 			{
 				throw new ArgumentException("productRecord.DownloadUri must be a file!");
 			}
-			FileName = new Uri(productRecord.DownloadUri).LocalPath;
+			FileName = downloadUri.LocalPath;
 		}
 
 		internal UpdatedProductRecord CreateUpdatedProductRecord()

@@ -309,8 +309,7 @@ namespace LorroTix.CSE.Client.Common
         /// </summary>
         private string FormatExceptionMessage(string exceptionType, IClientChannel clientChannel, string description)
         {
-            string errorMessage = string.Format("{0} occurred during sending {1} to {2}:{3}{4}", exceptionType, m_message.MethodName, clientChannel.RemoteAddress.Uri, Environment.NewLine, description);
-            return errorMessage;
+            return string.Format("{0} occurred during sending {1} to {2}:{3}{4}", exceptionType, m_message.MethodName, clientChannel.RemoteAddress.Uri, Environment.NewLine, description);
         }
     }
 }

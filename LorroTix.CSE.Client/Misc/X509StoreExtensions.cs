@@ -9,7 +9,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using LorroTix.CSE.Client.Misc;
-using comreg = Microsoft.Win32;
 
 namespace LorroTix.CSE.Client.Misc
 {

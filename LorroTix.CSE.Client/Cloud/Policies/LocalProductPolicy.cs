@@ -260,18 +260,13 @@ namespace LorroTix.CSE.Client.Cloud.Policies
 
         private string GetDefaultRegistrySubKeyPath()
         {
-            var subKey = Id.ToString("B");
-
-            return subKey;
+            return Id.ToString("B");
         }
 
         private string GetDefaultPolicyFileName()
         {
             // The "D" format has no braces, unlike the storage and registry names, which use "B".
-            var persistentName = m_id.ToString("D");
-            var filename = persistentName + ".xml";
-
-            return filename;
+            return m_id.ToString("D") + ".xml";
         }
     }
 }

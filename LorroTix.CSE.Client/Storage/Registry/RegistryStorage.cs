@@ -414,8 +414,7 @@ namespace LorroTix.CSE.Client.Storage.Registry
                 return Enumerable.Empty<string>();
             // The returned array is a snapshot taken at call time and does not reflect later
             // changes.
-            IEnumerable<string> result = m_registryKey.GetValueNames();
-            return result;
+            return m_registryKey.GetValueNames();
         }
 
         /// <summary>
@@ -426,8 +425,7 @@ namespace LorroTix.CSE.Client.Storage.Registry
         {
             if (m_registryKey == null)
                 return Enumerable.Empty<string>();
-            IEnumerable<string> result = m_registryKey.GetSubKeyNames();
-            return result;
+            return m_registryKey.GetSubKeyNames();
         }
 
         /// <summary>

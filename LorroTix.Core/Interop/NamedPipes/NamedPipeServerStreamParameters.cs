@@ -26,7 +26,7 @@ namespace LorroTix.Core.Interop.NamedPipes
 			Options = PipeOptions.Asynchronous;
 			// Zero lets the operating system choose the buffer sizes.
 			InBufferSize = 0;
-			InBufferSize = 0;
+			OutBufferSize = 0;
 			PipeSecurity = null;
 			Inheritability = HandleInheritability.None;
 			AdditionalAccessRights = 0;

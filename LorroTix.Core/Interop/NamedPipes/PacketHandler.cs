@@ -27,8 +27,7 @@ namespace LorroTix.Core.Interop.NamedPipes
 			{
 				for (int i = 0; i < parameters.Length; i++)
 				{
-					var parameter  = parameters[i].ParameterType;
-					arguments[i] = reader.Read(parameter);
+					arguments[i] = reader.Read(parameters[i].ParameterType);
 				}
 			}
 
