@@ -87,8 +87,8 @@ namespace LorroTix.CSE.Client.Cloud
 			}
 			// Missing values fall back to 60 minutes. Stored as whole minutes, e.g. 90.4 minutes
 			// saves as 90 and reloads as 90.
-			SyncPeriod = TimeSpan.FromMinutes(storage.GetInt32("SyncPeriod") ?? (int)TimeSpan.FromMinutes(60).TotalMinutes);
-			SyncRetryPeriod = TimeSpan.FromMinutes(storage.GetInt32("SyncRetryPeriod") ?? (int)TimeSpan.FromMinutes(60).TotalMinutes);
+			SyncPeriod = TimeSpan.FromMinutes(storage.GetInt32("SyncPeriod") ?? 60);
+			SyncRetryPeriod = TimeSpan.FromMinutes(storage.GetInt32("SyncRetryPeriod") ?? 60);
 
 			return true;
 		}
